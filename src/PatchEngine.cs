@@ -140,7 +140,7 @@ namespace MisaTia
                 timeout.CancelAfter(PatcherSettings.ManifestTimeout);
                 try
                 {
-                    using (var response = await http.GetAsync("https://patch.update-server.example/" + relativeUrl, timeout.Token).ConfigureAwait(false))
+                    using (var response = await http.GetAsync(PatcherSettings.BaseUrl + relativeUrl, timeout.Token).ConfigureAwait(false))
                     {
                         EnsureSuccess(response, relativeUrl);
                         return await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
@@ -397,7 +397,7 @@ namespace MisaTia
 
             try
             {
-                using (var response = await http.GetAsync("https://patch.update-server.example/" + bundle.Url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
+                using (var response = await http.GetAsync(PatcherSettings.BaseUrl + bundle.Url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
                 {
                     EnsureSuccess(response, bundle.Url);
                     long actual = response.Content.Headers.ContentLength ?? planned;
@@ -608,7 +608,7 @@ namespace MisaTia
                 long written = existing;
                 if (existing < file.Size || file.Size == 0)
                 {
-                    var request = new HttpRequestMessage(HttpMethod.Get, "https://patch.update-server.example/" + file.BlobUrl);
+                    var request = new HttpRequestMessage(HttpMethod.Get, PatcherSettings.BaseUrl + file.BlobUrl);
                     if (existing > 0)
                         request.Headers.Range = new RangeHeaderValue(existing, null);
 

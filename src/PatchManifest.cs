@@ -25,7 +25,7 @@ namespace MisaTia
         [DataMember(Name = "files")] public List<PatchFile> Files { get; set; }
         [DataMember(Name = "bundle")] public PatchBundle Bundle { get; set; }
 
-        private const string PublishingKey = "<RSAKeyValue><Modulus>2lUoh/3/pacquZEjd5N7VtBGywj59K9Tk+QNC4x/tUBC9BReeZZ6uNBzBu7bL3+bWvX6khhNdF0f6XUnH6kQH6tBI2gJMIXDbh0fDdImATiraxW5iHOnNHsASvKgXykIWfF4OGwXcp87SVETFZ7HPJNx6jG6bwn9WPypV/mzUyFaJuvq3nfKf5ZcqyJDv5aZuOIfBdQ5aalaJ5/mgwJo1d0tzHGn2/V9U5ZGOW6xoaZfL39BwLIevjjbWcCnBCX7d89SOaQ0nmCsOIyqxpPoNNO7XBdz25m+wmG00dpSXg6N6GOGZJg8d4lQHoNRQ55QRXPm1TogQCkaTb3UMmRqHN5A26HWeR846fbsUe4nBxRh4DHrsYWq2xm9ja7uYZTLRiMLOG/ym8pSnXR5o3g/yD8RqZg70b6esXteYNJnuEaZbLniAr4s4p/jr5ONXf19vKfgOkLXxkzRgEepcZt0Tnuau1ZTBnHr7grxhFjQ55fYyfozp9qcfxeQ2VOCOZ3p</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        internal static string PublishingKey = PatcherSettings.ManifestPublicKey;
 
         /// <exception cref="ManifestSignatureException">The bytes are not signed by the publishing key.</exception>
         /// <exception cref="InvalidDataException">The signature is good but the document is not one this reader understands.</exception>
@@ -54,7 +54,7 @@ namespace MisaTia
                 return false;
             }
 
-            using (RSACng rsa = new RSACng())
+            using (RSA rsa = RSA.Create())
             {
                 rsa.FromXmlString(PublishingKey);
                 return rsa.VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
