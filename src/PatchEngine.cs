@@ -202,7 +202,7 @@ namespace MisaTia
 
             string arguments = "--updated";
             if (options.DirectoryFromArgs)
-                arguments += " --dir \"" + root + "\"";
+                arguments += " --dir \"" + root + (root.EndsWith("\\") ? "\\" : "") + "\"";   // a lone trailing backslash would escape the quote
 
             Process.Start(new ProcessStartInfo(exe, arguments)
             {
