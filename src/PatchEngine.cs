@@ -33,7 +33,7 @@ namespace MisaTia
             this.http = http;
             this.options = options;
             this.root = options.GameDirectory;
-            this.stateDirectory = Path.Combine(root, ".garlevik_patcher");
+            this.stateDirectory = Path.Combine(root, PatcherSettings.StateFolder);
             this.tempDirectory = Path.Combine(stateDirectory, "tmp");
         }
 
@@ -47,9 +47,9 @@ namespace MisaTia
             LocalState state = null;
             try
             {
-                if (File.Exists(Path.Combine(root, ".garlevik_dev")))
+                if (File.Exists(Path.Combine(root, PatcherSettings.DevMarkerFile)))
                 {
-                    Logger.Info(".garlevik_dev found: developer folder, nothing is patched here.");
+                    Logger.Info(PatcherSettings.DevMarkerFile + " found: developer folder, nothing is patched here.");
                     Progress.Begin(PatchPhase.Ready, 0, 0);
                     return PatchResult.Ok();
                 }
@@ -116,8 +116,8 @@ namespace MisaTia
                     // A cache-busting query string defeats any intermediary that
                     // might serve an old copy.
                     string bust = "?t=" + DateTime.UtcNow.Ticks;
-                    byte[] json = await GetBytesAsync("manifest.json" + bust, ct).ConfigureAwait(false);
-                    byte[] sig = await GetBytesAsync("manifest.sig" + bust, ct).ConfigureAwait(false);
+                    byte[] json = await GetBytesAsync(PatcherSettings.ManifestFile + bust, ct).ConfigureAwait(false);
+                    byte[] sig = await GetBytesAsync(PatcherSettings.SignatureFile + bust, ct).ConfigureAwait(false);
                     return PatchManifest.Load(json, Json.Utf8(sig));
                 }
                 catch (Exception ex) when (!ct.IsCancellationRequested && attempt < 3
@@ -292,13 +292,13 @@ namespace MisaTia
                               .OrderByDescending(g => g[0].BlobSize)
                               .ToList();
 
-            long smallLimit = bundle?.MaxFileSize ?? 1048576;
+            long smallLimit = bundle?.MaxFileSize ?? PatcherSettings.SmallFileBytes;
             var large = groups.Where(g => g[0].Size >= smallLimit).ToList();
             var small = groups.Where(g => g[0].Size < smallLimit).ToList();
 
             // The bundle is only worth its one failure mode when there are many
             // small files to save round trips on.
-            bool useBundle = bundle != null && small.Count >= 48;
+            bool useBundle = bundle != null && small.Count >= PatcherSettings.BundleMinFiles;
 
             Progress.Begin(PatchPhase.Downloading, groups.Sum(g => g[0].BlobSize), files.Count);
 
@@ -306,7 +306,7 @@ namespace MisaTia
             {
                 var workers = new[]
                 {
-                    DrainAsync(large, parallel: 4),
+                    DrainAsync(large, parallel: PatcherSettings.MaxParallelDownloads),
                     Task.Run(async () =>
                     {
                         IReadOnlyCollection<List<PatchFile>> rest = small;
@@ -322,7 +322,7 @@ namespace MisaTia
                                 throw;
                             }
                         }
-                        await DrainAsync(rest, parallel: 8).ConfigureAwait(false);
+                        await DrainAsync(rest, parallel: PatcherSettings.SmallFileParallelDownloads).ConfigureAwait(false);
                     })
                 };
 
@@ -566,7 +566,7 @@ namespace MisaTia
                     await DownloadAttemptAsync(file, part, n => { counted += n; Progress.AddBytes(n); }, ct).ConfigureAwait(false);
                     return part;
                 }
-                catch (Exception ex) when (!ct.IsCancellationRequested && attempt < 5 && IsTransient(ex))
+                catch (Exception ex) when (!ct.IsCancellationRequested && attempt < PatcherSettings.MaxAttempts && IsTransient(ex))
                 {
                     Progress.AddBytes(-counted);
                     if (ex is InvalidDataException)
@@ -803,7 +803,7 @@ namespace MisaTia
 
         private static void EnsureGameNotRunning()
         {
-            if (Process.GetProcessesByName("bin_garlevik").Length > 0)
+            if (Process.GetProcessesByName(PatcherSettings.GameProcessName).Length > 0)
                 throw new GameRunningException();
         }
 
