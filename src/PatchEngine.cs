@@ -221,10 +221,10 @@ namespace MisaTia
             Progress.Begin(PatchPhase.Checking, manifest.Files.Sum(f => f.Size), manifest.Files.Count);
 
             var needed = new ConcurrentBag<PatchFile>();
-            var options = new ParallelOptions { CancellationToken = ct, MaxDegreeOfParallelism = Math.Max(2, Math.Min(4, Environment.ProcessorCount)) };
+            var parallelOptions = new ParallelOptions { CancellationToken = ct, MaxDegreeOfParallelism = Math.Max(2, Math.Min(4, Environment.ProcessorCount)) };
 
             // Biggest first
-            Parallel.ForEach(manifest.Files.OrderByDescending(f => f.Size), options, file =>
+            Parallel.ForEach(manifest.Files.OrderByDescending(f => f.Size), parallelOptions, file =>
             {
                 Progress.CurrentFile = file.Path;
                 if (NeedsDownload(file, state, fullCheck, ct))
